@@ -1,0 +1,83 @@
+namespace TELTATRO.GridViewEditorKit.Tests
+{
+   using System;
+   using System.Collections.Generic;
+   using System.IO;
+   using System.Linq;
+   using System.Windows.Forms;
+
+   using TELTATRO.AppKit;
+   using TELTATRO.CoreKit;
+
+   /// <summary>
+   /// Opens copies of the example's files in the example's editor inside the main window, runs
+   /// commands as the menus run them, and answers the message boxes.
+   /// </summary>
+   public class Harness : IDisposable
+   {
+      public List<string> Messages = new List<string>();
+      public Queue<DialogResult> Answers = new Queue<DialogResult>();
+      public string Dir = Path.Combine(Path.GetTempPath(), "gvek-" + Guid.NewGuid().ToString("N"));
+
+      public Harness()
+      {
+         Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree("Software\\GridViewEditor", false);
+         Directory.CreateDirectory(Dir);
+         UserAssistent.Answer = (text, buttons) => {
+            Messages.Add(text);
+            return Answers.Count > 0 ? Answers.Dequeue() : DialogResult.OK;
+         };
+         TELTATRO.AppKit.Application.Shared.RegisterEditor(".xml", typeof(ItemsEditor.ItemsEditor));
+         TELTATRO.AppKit.Application.Shared.PrimaryMdiEditor.Show();
+      }
+
+      public string Copy(string name)
+      {
+         string path = Path.Combine(Dir, name);
+         File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name), path, true);
+         return path;
+      }
+
+      public ItemsEditor.ItemsEditor Open(string path, object tag = null)
+      {
+         Editor e = TELTATRO.AppKit.Application.Shared.Open(new Url(path, tag), typeof(ItemsEditor.ItemsEditor));
+         Pump();
+         return (ItemsEditor.ItemsEditor)e;
+      }
+
+      public static void Pump()
+      {
+         System.Windows.Forms.Application.DoEvents();
+      }
+
+      public static bool Run(Editor editor, Command command, object argument = null)
+      {
+         bool done = CommandRouter.Invoke(editor, command, argument, null);
+         Pump();
+         return done;
+      }
+
+      public static string[] Column(GridViewEditor editor, string column)
+      {
+         return editor.GridView.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[column].Value)).ToArray();
+      }
+
+      public static string[] Selected(GridViewEditor editor)
+      {
+         return editor.GridView.Selection.Rows.Select(n => ((System.Xml.XmlNode)n).Attributes["Name"].Value).OrderBy(s => s).ToArray();
+      }
+
+      public void Dispose()
+      {
+         foreach(Form child in TELTATRO.AppKit.Application.Shared.PrimaryMdiEditor.MdiChildren) {
+            ((Editor)child).Modified = 0;
+            child.Close();
+            child.Dispose();
+         }
+         Pump();
+         UserAssistent.Answer = null;
+         Pasteboard.Shared.Clear();
+         Directory.Delete(Dir, true);
+      }
+   }
+}
