@@ -34,7 +34,7 @@ namespace TELTATRO.GridViewEditorKit.Tests
       public string Copy(string name)
       {
          string path = Path.Combine(Dir, name);
-         File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name), path, true);
+         File.Copy(Path.Combine(Path.GetDirectoryName(typeof(Harness).Assembly.Location), name), path, true);
          return path;
       }
 
@@ -67,13 +67,42 @@ namespace TELTATRO.GridViewEditorKit.Tests
          return editor.GridView.Selection.Rows.Select(n => ((System.Xml.XmlNode)n).Attributes["Name"].Value).OrderBy(s => s).ToArray();
       }
 
+      /// <summary>
+      /// Types text into a cell as a user does: edit, type, commit.
+      /// </summary>
+      public static bool Type(GridViewEditor editor, int row, string column, string text)
+      {
+         GridViewPaneView g = editor.GridView;
+         g.CurrentCell = g.Rows[row].Cells[column];
+         g.BeginEdit(true);
+         g.EditingControl.Text = text;
+         bool done = g.EndEdit();
+         if(!done) {
+            g.CancelEdit();
+            g.EndEdit();
+         }
+         Pump();
+         return done;
+      }
+
+      public static void SelectRows(GridViewEditor editor, params int[] rows)
+      {
+         GridViewPaneView g = editor.GridView;
+         g.CurrentCell = g.Rows[rows[0]].Cells["Name"];
+         g.ClearSelection();
+         foreach(int row in rows) {
+            g.Rows[row].Selected = true;
+         }
+         Pump();
+      }
+
       public void Dispose()
       {
          foreach(Form child in TELTATRO.AppKit.Application.Shared.PrimaryMdiEditor.MdiChildren) {
             ((Editor)child).Modified = 0;
             child.Close();
-            child.Dispose();
          }
+         TELTATRO.AppKit.Application.Shared.PrimaryMdiEditor.Dispose();
          Pump();
          UserAssistent.Answer = null;
          Pasteboard.Shared.Clear();

@@ -1,6 +1,7 @@
 namespace TELTATRO.GridViewEditorKit
 {
    using System;
+   using System.Collections.Generic;
    using System.ComponentModel;
    using System.Windows.Forms;
 
@@ -19,6 +20,26 @@ namespace TELTATRO.GridViewEditorKit
       {
          get { return mSupportsFind; }
          set { mSupportsFind = value; }
+      }
+
+      /// <summary>
+      /// Setting the current cell keeps the selected rows, as the kit expects; mono's grid would
+      /// select the current row alone.
+      /// </summary>
+      public new DataGridViewCell CurrentCell
+      {
+         get { return base.CurrentCell; }
+         set
+         {
+            List<int> selected = new List<int>();
+            foreach(DataGridViewRow row in SelectedRows) {
+               selected.Add(row.Index);
+            }
+            base.CurrentCell = value;
+            foreach(int row in selected) {
+               SetSelectedRowCore(row, true);
+            }
+         }
       }
 
       /// <summary>
@@ -97,7 +118,6 @@ namespace TELTATRO.GridViewEditorKit
          }
          ClearSelection();
          CurrentCell = cell;
-         Rows[cell.RowIndex].Selected = true;
          FirstDisplayedScrollingRowIndex = cell.RowIndex;
       }
 

@@ -188,7 +188,7 @@ namespace TELTATRO.GridViewEditorKit
          this.AllowUserToResizeRows = false;
          this.AllowUserToAddRows = false;
          this.AllowUserToOrderColumns = true;
-         this.AutoSize = true;
+         // Not AutoSize: the grid is docked, and under mono an AutoSize grid loops in layout.
 
          SupportsFind = true;
 

@@ -29,12 +29,12 @@ namespace TELTATRO.AppKit
 
       public string Title { get { return "Editor"; } }
 
-      public bool HasPrimaryMdiEditor { get { return mPrimaryMdiEditor != null; } }
+      public bool HasPrimaryMdiEditor { get { return mPrimaryMdiEditor != null && !mPrimaryMdiEditor.IsDisposed; } }
 
       public PrimaryMdiEditor PrimaryMdiEditor
       {
          get {
-            if(mPrimaryMdiEditor == null) {
+            if(mPrimaryMdiEditor == null || mPrimaryMdiEditor.IsDisposed) {
                mPrimaryMdiEditor = new PrimaryMdiEditor();
             }
             return mPrimaryMdiEditor;
@@ -116,6 +116,7 @@ namespace TELTATRO.AppKit
       private MenuStrip mMenu = new MenuStrip();
       private ToolStrip mToolStrip = new ToolStrip();
       private FindReplaceInFilesController mFindReplaceInFilesController = new FindReplaceInFilesController();
+      private IntPtr mSwallowKeyUp;
 
       public PrimaryMdiEditor()
       {
@@ -150,6 +151,7 @@ namespace TELTATRO.AppKit
 
          ToolStripMenuItem view = AddMenu("&View");
          new ViewToggleShowInfoBarCommand().AddTo(null, view.DropDown);
+         mMenu.MdiWindowListItem = AddMenu("&Window");
 
          new ViewSearchFilterCommand().AddTo(null, mToolStrip);
          new ViewSearchViewCountCommand().AddTo(null, mToolStrip);
@@ -160,6 +162,7 @@ namespace TELTATRO.AppKit
          mFindReplaceInFilesController.Owner = this;
          MdiChildActivate += delegate { UpdateUI(); };
          System.Windows.Forms.Application.AddMessageFilter(this);
+         Disposed += delegate { System.Windows.Forms.Application.RemoveMessageFilter(this); };
       }
 
       private ToolStripMenuItem AddMenu(string title)
@@ -197,18 +200,53 @@ namespace TELTATRO.AppKit
       }
 
       /// <summary>
-      /// Enter in a key router (outside a modal dialog) opens the selection.
+      /// Keys in the active editor: Enter in a key router opens the selection; outside a text box
+      /// that edits, the menus' shortcut keys run their commands.
       /// </summary>
       public bool PreFilterMessage(ref Message m)
       {
          const int WM_KEYDOWN = 0x100;
-         if(m.Msg == WM_KEYDOWN && (Keys)(int)m.WParam == Keys.Enter && Control.ModifierKeys == Keys.None && ActiveEditor != null && Form.ActiveForm == this) {
-            Control focused = Control.FromChildHandle(m.HWnd);
-            while(focused != null && !(focused is IKeyRouter)) {
-               focused = focused.Parent;
+         const int WM_SYSKEYDOWN = 0x104;
+         const int WM_KEYUP = 0x101;
+         // The key's release goes too: mono's grid starts an edit on it.
+         if(m.Msg == WM_KEYUP && m.WParam == mSwallowKeyUp) {
+            mSwallowKeyUp = IntPtr.Zero;
+            return true;
+         }
+         if((m.Msg != WM_KEYDOWN && m.Msg != WM_SYSKEYDOWN) || ActiveEditor == null) {
+            return false;
+         }
+         Keys keyData = (Keys)(int)m.WParam | Control.ModifierKeys;
+         Control focused = Control.FromChildHandle(m.HWnd);
+         if(CommandRouter.FindEditor(focused) != ActiveEditor) {
+            return false;
+         }
+         mSwallowKeyUp = IntPtr.Zero;
+         if(keyData == Keys.Enter) {
+            for(Control c = focused; c != null; c = c.Parent) {
+               if(c is IKeyRouter) {
+                  if(CommandRouter.Invoke(ActiveEditor, new ViewOpenSelectionCommand(), null, c)) {
+                     mSwallowKeyUp = m.WParam;
+                     return true;
+                  }
+                  return false;
+               }
             }
-            if(focused != null) {
-               return CommandRouter.Invoke(ActiveEditor, new ViewOpenSelectionCommand(), null, focused);
+         }
+         if(focused is TextBoxBase) {
+            return false;
+         }
+         foreach(ToolStripMenuItem menu in mMenu.Items) {
+            foreach(ToolStripItem item in menu.DropDownItems) {
+               ToolStripMenuItem mi = item as ToolStripMenuItem;
+               if(mi != null && mi.ShortcutKeys == keyData) {
+                  Command.UpdateItems(ActiveEditor, menu.DropDownItems);
+                  if(mi.Enabled) {
+                     mi.PerformClick();
+                  }
+                  mSwallowKeyUp = m.WParam;
+                  return true;
+               }
             }
          }
          return false;

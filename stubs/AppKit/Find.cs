@@ -177,7 +177,7 @@ namespace TELTATRO.AppKit
    }
 
    /// <summary>
-   /// Images of "resources:" urls, from the Resources folder beside the program.
+   /// Images of "resources:" urls, from the Resources folder beside the program's libraries.
    /// </summary>
    public class ExternalImageManager
    {
@@ -189,7 +189,7 @@ namespace TELTATRO.AppKit
       {
          Image image;
          if(!mImages.TryGetValue(url.Path, out image)) {
-            string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", url.Path);
+            string file = Path.Combine(Path.GetDirectoryName(typeof(ExternalImageManager).Assembly.Location), "Resources", url.Path);
             image = File.Exists(file) ? Image.FromFile(file) : null;
             mImages[url.Path] = image;
          }
