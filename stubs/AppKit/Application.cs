@@ -217,7 +217,8 @@ namespace TELTATRO.AppKit
             return false;
          }
          Keys keyData = (Keys)(int)m.WParam | Control.ModifierKeys;
-         Control focused = Control.FromChildHandle(m.HWnd);
+         // A key whose window is not a control of ours (mono's, after an edit) is the editor's.
+         Control focused = Control.FromChildHandle(m.HWnd) ?? ActiveEditor;
          if(CommandRouter.FindEditor(focused) != ActiveEditor) {
             return false;
          }
