@@ -45,6 +45,42 @@ namespace TELTATRO.GridViewEditorKit.Tests
          return (ItemsEditor.ItemsEditor)e;
       }
 
+      public ItemsEditor.ItemsEditor OpenWithDatabase(string path, IDatabaseWrapper db)
+      {
+         ItemsEditor.ItemsEditor e = new ItemsEditor.ItemsEditor();
+         e.DatabaseWrapper = db;
+         e.OwnsDatabaseWrapper = true;
+         TELTATRO.AppKit.Application.Shared.Open(new Url(path), e);
+         Pump();
+         return e;
+      }
+
+      /// <summary>
+      /// Clicks a menu item of the main window as a user does, after the menu updates itself.
+      /// </summary>
+      public static bool Click(string menu, string item)
+      {
+         PrimaryMdiEditor main = TELTATRO.AppKit.Application.Shared.PrimaryMdiEditor;
+         ToolStripMenuItem m = main.MainMenuStrip.Items.OfType<ToolStripMenuItem>().First(i => i.Text != null && i.Text.Replace("&", "") == menu);
+         Command.UpdateItems(main.ActiveEditor, m.DropDownItems);
+         ToolStripItem mi = m.DropDownItems.Cast<ToolStripItem>().First(i => i.Text.Replace("&", "").StartsWith(item));
+         if(mi.Enabled) {
+            mi.PerformClick();
+         }
+         Pump();
+         return mi.Enabled;
+      }
+
+      /// <summary>
+      /// The main tool strip's filter and count items, updated from the active editor.
+      /// </summary>
+      public static ToolStripItemCollection ToolStrip()
+      {
+         PrimaryMdiEditor main = TELTATRO.AppKit.Application.Shared.PrimaryMdiEditor;
+         main.UpdateUI();
+         return main.ToolStrip.Items;
+      }
+
       public static void Pump()
       {
          System.Windows.Forms.Application.DoEvents();

@@ -174,8 +174,13 @@ namespace TELTATRO.GridViewEditorKit
                byDisplayIndex[displayIndex] = c;
             }
             for(int i = 0; i < byDisplayIndex.Length; i++) {
-               if(byDisplayIndex[i] != null) {
-                  byDisplayIndex[i].DisplayIndex = i;
+               DataGridViewColumn c = byDisplayIndex[i];
+               if(c != null) {
+                  c.DisplayIndex = i;
+                  // Mono's grid stops a column one place short of a lower index.
+                  if(c.DisplayIndex > i && i > 0) {
+                     c.DisplayIndex = i - 1;
+                  }
                }
             }
          }
