@@ -11,7 +11,7 @@ namespace TELTATRO.GridViewEditorKit.Tests
 
    /// <summary>
    /// Opens copies of the example's files in the example's editor inside the main window, runs
-   /// commands as the menus run them, and answers the message boxes.
+   /// commands as the menus run them, and answers the message boxes. The settings it leaves go.
    /// </summary>
    public class Harness : IDisposable
    {
@@ -81,6 +81,23 @@ namespace TELTATRO.GridViewEditorKit.Tests
          return main.ToolStrip.Items;
       }
 
+      /// <summary>
+      /// Runs answer on the next modal dialog of type T, while the command opens it.
+      /// </summary>
+      public static void OnDialog<T>(Action<T> answer) where T : Form
+      {
+         Timer timer = new Timer();
+         timer.Interval = 50;
+         timer.Tick += delegate {
+            T dialog = System.Windows.Forms.Application.OpenForms.OfType<T>().FirstOrDefault(d => d.Visible);
+            if(dialog != null) {
+               timer.Dispose();
+               answer(dialog);
+            }
+         };
+         timer.Start();
+      }
+
       public static void Pump()
       {
          System.Windows.Forms.Application.DoEvents();
@@ -143,6 +160,7 @@ namespace TELTATRO.GridViewEditorKit.Tests
          UserAssistent.Answer = null;
          Pasteboard.Shared.Clear();
          Directory.Delete(Dir, true);
+         Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree("Software\\GridViewEditor", false);
       }
    }
 }

@@ -179,9 +179,8 @@ namespace TELTATRO.GridViewEditorKit
 
                 DialogPropertyPath p = new DialogPropertyPath("row", i, "attribute", mpath);
                 object tmp = mView.Editor.TryGetProperty(p, defaultValue);
-                // Values are compared by reference, so equal boxed values from different rows can
-                // still report as shared.
-                if (count > 0 && value != tmp)
+                // Values are compared by value, so rows with equal values share them.
+                if (count > 0 && !Equals(value, tmp))
                 {
                     return MultiplePropertyValue.Shared;
                 }

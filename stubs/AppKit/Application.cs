@@ -97,6 +97,11 @@ namespace TELTATRO.AppKit
          }
          editor.WindowState = FormWindowState.Maximized;
          editor.Show();
+         // Under mono, showing the editor moves its grid's current cell to the first row; a url
+         // with a place in it goes there again.
+         if(url.Tag != null) {
+            editor.Reopen(url);
+         }
          CommandRouter.UpdateUI(editor);
          return editor;
       }

@@ -86,7 +86,7 @@ namespace TELTATRO.AppKit
 
    /// <summary>
    /// One page a property, each with a text box for its value; a value that rows do not share
-   /// shows blank, and only a text that is changed is set.
+   /// shows blank, and only a text that the user changed is set on OK.
    /// </summary>
    public class PropertiesDialog : Dialog
    {
@@ -124,7 +124,11 @@ namespace TELTATRO.AppKit
          box.Dock = DockStyle.Top;
          PropertyPath path = new PropertyPath("attribute", property);
          Load += delegate { box.Text = Convert.ToString(PropertyBag[path]); box.Modified = false; };
-         box.TextChanged += delegate { if(box.Modified) { PropertyBag[path] = box.Text; } };
+         FormClosing += delegate {
+            if(DialogResult == DialogResult.OK && box.Modified) {
+               PropertyBag[path] = box.Text;
+            }
+         };
          page.Controls.Add(box);
          mPages.TabPages.Add(page);
       }
