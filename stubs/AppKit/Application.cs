@@ -87,6 +87,8 @@ namespace TELTATRO.AppKit
          try {
             editor.MdiParent = PrimaryMdiEditor;
             editor.Init();
+            // The editor has the size it is shown with while it opens.
+            editor.Size = PrimaryMdiEditor.MdiClientSize;
             editor.Open(url);
          } catch(Exception ex) {
             editor.Dispose();
@@ -186,6 +188,18 @@ namespace TELTATRO.AppKit
       }
 
       public ToolStrip ToolStrip { get { return mToolStrip; } }
+
+      public System.Drawing.Size MdiClientSize
+      {
+         get {
+            foreach(Control c in Controls) {
+               if(c is MdiClient) {
+                  return c.ClientSize;
+               }
+            }
+            return ClientSize;
+         }
+      }
 
       public void ShowFind()
       {
