@@ -93,9 +93,17 @@ namespace TELTATRO.AppKit
          }
          item.ToolTipText = ToolTipText;
          item.Tag = this;
-         item.Click += delegate { CommandRouter.Invoke(editor ?? Application.Shared.PrimaryMdiEditor.ActiveEditor, this, null, item); };
+         item.Click += delegate { CommandRouter.Invoke(EditorOrActive(editor), this, null, item); };
          strip.Items.Add(item);
          return item;
+      }
+
+      /// <summary>
+      /// An item of the main window, made with no editor, runs in the active one.
+      /// </summary>
+      protected static Editor EditorOrActive(Editor editor)
+      {
+         return editor ?? Application.Shared.PrimaryMdiEditor.ActiveEditor;
       }
 
       public static ContextMenuStrip NewContextMenuStrip(Editor editor)
@@ -240,12 +248,12 @@ namespace TELTATRO.AppKit
          combo.SelectedIndexChanged += delegate {
             DialogItem item = combo.SelectedItem as DialogItem;
             if(item != null && combo.Focused) {
-               CommandRouter.Invoke(editor ?? Application.Shared.PrimaryMdiEditor.ActiveEditor, this, item.Value, combo);
+               CommandRouter.Invoke(EditorOrActive(editor), this, item.Value, combo);
             }
          };
          combo.KeyDown += delegate(object sender, KeyEventArgs e) {
             if(e.KeyCode == Keys.Enter) {
-               CommandRouter.Invoke(editor ?? Application.Shared.PrimaryMdiEditor.ActiveEditor, this, combo.Text, combo);
+               CommandRouter.Invoke(EditorOrActive(editor), this, combo.Text, combo);
             }
          };
          strip.Items.Add(combo);
