@@ -113,15 +113,15 @@ namespace TELTATRO.AppKit
       /// </summary>
       public static void HookupControls(Editor editor)
       {
-         HookupControls(editor, editor);
+         Hookup(editor);
       }
 
-      private static void HookupControls(Editor editor, Control control)
+      private static void Hookup(Control control)
       {
          foreach(Control child in control.Controls) {
             child.GotFocus -= OnGotFocus;
             child.GotFocus += OnGotFocus;
-            HookupControls(editor, child);
+            Hookup(child);
          }
       }
 
