@@ -245,15 +245,25 @@ namespace TELTATRO.AppKit
          ToolStripComboBox combo = new ToolStripComboBox();
          combo.Tag = this;
          combo.Width = 160;
-         combo.SelectedIndexChanged += delegate {
+         // The user's choice from the list runs with its value; filling the box in UpdateItems runs nothing.
+         combo.ComboBox.SelectionChangeCommitted += delegate {
             DialogItem item = combo.SelectedItem as DialogItem;
-            if(item != null && combo.Focused) {
+            if(item != null) {
                CommandRouter.Invoke(EditorOrActive(editor), this, item.Value, combo);
             }
          };
+         // Enter, also after a choice with the arrow keys, sends the value of the listed entry whose
+         // text is typed, else the typed text.
          combo.KeyDown += delegate(object sender, KeyEventArgs e) {
             if(e.KeyCode == Keys.Enter) {
-               CommandRouter.Invoke(EditorOrActive(editor), this, combo.Text, combo);
+               object value = combo.Text;
+               foreach(DialogItem item in combo.Items) {
+                  if(item.Text == combo.Text) {
+                     value = item.Value;
+                     break;
+                  }
+               }
+               CommandRouter.Invoke(EditorOrActive(editor), this, value, combo);
             }
          };
          strip.Items.Add(combo);
