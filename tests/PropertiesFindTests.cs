@@ -5,6 +5,7 @@ namespace TELTATRO.GridViewEditorKit.Tests
    using System.Xml;
 
    using TELTATRO.AppKit;
+   using TELTATRO.CoreKit;
    using Xunit;
 
    public class PropertiesFindTests
@@ -37,6 +38,8 @@ namespace TELTATRO.GridViewEditorKit.Tests
             Assert.Equal("", comment);
             Assert.Equal(new[] { "Pink", "Pink" }, new[] { Attribute(e, 0, "Color"), Attribute(e, 1, "Color") });
             Assert.Equal("Keeps all winter", Attribute(e, 0, "Comment"));
+            e.GridView.Selection.SetProperty(new PropertyPath("conditionTag", "Season"), "Autumn");
+            Assert.Equal(new[] { "Season/Autumn", "Season/Autumn" }, new[] { Attribute(e, 0, "conditionTag"), Attribute(e, 1, "conditionTag") });
             Harness.Run(e, new EditUndoCommand());
             Harness.Run(e, new EditUndoCommand());
             Assert.Equal(new[] { "Red", "Red" }, new[] { Attribute(e, 0, "Color"), Attribute(e, 1, "Color") });

@@ -82,6 +82,10 @@ namespace TELTATRO.GridViewEditorKit.Tests
             Assert.Equal(new[] { "Copy (1) of Apple", "Copy (1) of Cherry" }, Harness.Selected(e));
             Assert.Equal(new[] { "Apple", "Cherry" }, Harness.Selected(other));
             Assert.Equal(7, other.Document.DocumentElement.ChildNodes.Count);
+            string pasted = e.Document.OuterXml;
+            Harness.Run(e, new EditUndoCommand());
+            Harness.Run(e, new EditRedoCommand());
+            Assert.Equal(pasted, e.Document.OuterXml);
          }
       }
 

@@ -35,6 +35,7 @@ namespace TELTATRO.GridViewEditorKit
       private Int32 mLoading = 0;
 
 	   private Boolean mMarkDeleted = false;
+	   private Font mDeletedFont;
       
       public  Regex mFilter;
       /// When true, one needs to bypass the notification reloads
@@ -60,6 +61,7 @@ namespace TELTATRO.GridViewEditorKit
 		   if (disposing)
 			   {
 			   mRows=null;
+			   if (mDeletedFont != null) mDeletedFont.Dispose();
 			   }
 
 		   if (DatabaseWrapper != null && OwnsDatabaseWrapper)
@@ -649,7 +651,7 @@ namespace TELTATRO.GridViewEditorKit
 	      foreach (String col in GridView.UniqueKeyColumns)
 		      {
 		      String unique=node.GetAttributeString(col, null);
-		      String prefix=unique != null ? unique : "New";
+		      String prefix=!String.IsNullOrEmpty(unique) ? unique : "New";
 		      Int32 copyIndex=0;
 
     		   // A null or empty key, or one already used by a sibling, is replaced by "Copy of
@@ -803,7 +805,7 @@ namespace TELTATRO.GridViewEditorKit
 			   if ((row.Tag as XmlNode).GetAttributeBool("Deleted", false))
 				   {
 				   row.DefaultCellStyle.ForeColor=Color.Red;
-			      row.DefaultCellStyle.Font=new Font(Font, FontStyle.Italic | FontStyle.Strikeout);
+			      row.DefaultCellStyle.Font=mDeletedFont ?? (mDeletedFont=new Font(Font, FontStyle.Italic | FontStyle.Strikeout));
 				   }
 				}
 		   }

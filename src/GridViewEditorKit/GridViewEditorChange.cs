@@ -90,8 +90,9 @@ namespace TELTATRO.GridViewEditorKit
                 int index2 = e.GridView.SourceIndex2DisplayIndex(index);
                 node.ParentNode.RemoveChild(node);
                 e.RemoveRow(index2);
-                // Returning the node to the fragment lets a later Do insert it again.
-                mFragment.AppendChild(node);
+                // Returning the node to the front of the fragment, in reverse, keeps the rows in
+                // their first order for a later Do.
+                mFragment.PrependChild(node);
             }
         }
     }

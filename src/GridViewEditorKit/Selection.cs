@@ -139,6 +139,7 @@ namespace TELTATRO.GridViewEditorKit
 
 
                 string mpath;
+                object rowValue = value;
 
                 // The condition tag is special and includes both the subtag name and its value
                 if (path[0] == "conditionTag")
@@ -146,9 +147,8 @@ namespace TELTATRO.GridViewEditorKit
                     mpath = path[0];
                     PropertyPath ppath = path.Subpath(1, path.Count - 1);
                     ppath.Add(value.ToString());
-                    // Reassigning value inside the loop means later rows receive the path built
-                    // for the first row.
-                    value = ppath;
+                    // Each row gets its own path, built from the value given.
+                    rowValue = ppath;
 
                 }
                 else
@@ -157,7 +157,7 @@ namespace TELTATRO.GridViewEditorKit
                 }
                 
                 DialogPropertyPath p = new DialogPropertyPath("row", i, "attribute", mpath);
-                mView.Editor.SetProperty(p, value);
+                mView.Editor.SetProperty(p, rowValue);
             }
         }
 
