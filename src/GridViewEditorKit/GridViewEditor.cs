@@ -494,8 +494,7 @@ namespace TELTATRO.GridViewEditorKit
 			   if (node == null) return null;
 			   }
 
-		   Object ret=GetColumn(node, attribute);
-		   return ret != null ? ret : null;
+		   return GetColumn(node, attribute);
 		   }
 
       /// <summary>

@@ -54,7 +54,7 @@ namespace TELTATRO.GridViewEditorKit
         public Selection(Selection other)
         {
             mView = other.View;
-            mRows.AddRange(other.Rows.ToArray());
+            mRows.AddRange(other.Rows);
             Compute();
         }
 
@@ -174,7 +174,7 @@ namespace TELTATRO.GridViewEditorKit
                 string mpath = path.Count <= 1 ? path[0] : path[1];
                 if (path[0] == "conditionTag")
                 {
-                    mpath = ((PropertyPath)path).ToString();
+                    mpath = path.ToString();
                 }
 
                 DialogPropertyPath p = new DialogPropertyPath("row", i, "attribute", mpath);
