@@ -8,7 +8,7 @@ namespace TELTATRO.GridViewEditorKit.Tests
 
    public class RowTests
    {
-      private static string Name(GridViewEditor e, string name)
+      private static string Comment(GridViewEditor e, string name)
       {
          XmlNode node = e.Document.DocumentElement.SelectSingleNode("item[@Name='" + name + "']");
          return node == null ? null : node.Attributes["Comment"].Value;
@@ -22,11 +22,11 @@ namespace TELTATRO.GridViewEditorKit.Tests
 
             Assert.True(Harness.Type(e, 0, "Comment", "  Crisp  "));
 
-            Assert.Equal("Crisp", Name(e, "Apple"));
+            Assert.Equal("Crisp", Comment(e, "Apple"));
             Assert.Equal("Undo Set Comment", e.OperationManager.NextUndo == null ? null : "Undo " + e.OperationManager.NextUndo.Name);
             Assert.Equal(1, e.Modified);
             Harness.Run(e, new EditUndoCommand());
-            Assert.Equal("Keeps all winter", Name(e, "Apple"));
+            Assert.Equal("Keeps all winter", Comment(e, "Apple"));
             Assert.Equal(0, e.Modified);
          }
       }

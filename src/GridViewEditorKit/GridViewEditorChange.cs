@@ -86,10 +86,10 @@ namespace TELTATRO.GridViewEditorKit
                 }              
                 // The display index must be read before the node is detached, since GetChildIndex
                 // needs the node still under its parent.
-                int index = XmlNodeWrapper.GetChildIndex(node);
-                int index2 = e.GridView.SourceIndex2DisplayIndex(index);
+                int sourceIndex = XmlNodeWrapper.GetChildIndex(node);
+                int displayIndex = e.GridView.SourceIndex2DisplayIndex(sourceIndex);
                 node.ParentNode.RemoveChild(node);
-                e.RemoveRow(index2);
+                e.RemoveRow(displayIndex);
                 // Returning the node to the front of the fragment, in reverse, keeps the rows in
                 // their first order for a later Do.
                 mFragment.PrependChild(node);
@@ -124,10 +124,10 @@ namespace TELTATRO.GridViewEditorKit
             List<int> displayIndicesToRemove = new List<int>();
             foreach (XmlNode node in mSelection.Rows)
             {
-                int i = XmlNodeWrapper.GetChildIndex(node);
-                int j = e.GridView.SourceIndex2DisplayIndex(i);
-                indicesToRemove.Add(i);
-                displayIndicesToRemove.Add(j);
+                int sourceIndex = XmlNodeWrapper.GetChildIndex(node);
+                int displayIndex = e.GridView.SourceIndex2DisplayIndex(sourceIndex);
+                indicesToRemove.Add(sourceIndex);
+                displayIndicesToRemove.Add(displayIndex);
             }
             indicesToRemove.Sort();
             displayIndicesToRemove.Sort();

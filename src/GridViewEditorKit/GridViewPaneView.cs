@@ -216,12 +216,12 @@ namespace TELTATRO.GridViewEditorKit
       public virtual int DisplayIndex2SrcIndex(int displayrow)
       {
          // Rows without an XmlNode tag are taken to have the same source and display index.
-         XmlNode firstNode = Rows[displayrow].Tag as XmlNode;
-         if(firstNode == null) {
+         XmlNode node = Rows[displayrow].Tag as XmlNode;
+         if(node == null) {
             return displayrow;
          }
 
-         return Editor.GetRowIndex(firstNode);
+         return Editor.GetRowIndex(node);
       }
 
       public DataGridViewCell FindCellWithValue(int col, Object value)
@@ -258,11 +258,11 @@ namespace TELTATRO.GridViewEditorKit
                //    <attribute p0="v0"/>
                // </row>
 
-               string p0 = path.TryGetAt(3);
-               string col0 = Editor.MapPropertyToColumn(p0);
+               string prop = path.TryGetAt(3);
+               string colname = Editor.MapPropertyToColumn(prop);
                // Properties with no matching column are ignored.
-               if(Columns.Contains(col0)) {
-                  Rows[drow].Cells[col0].Value = val;
+               if(Columns.Contains(colname)) {
+                  Rows[drow].Cells[colname].Value = val;
                }
             }
          }

@@ -22,11 +22,11 @@ namespace TELTATRO.GridViewEditorKit
         }
 
         /// <summary>
-        /// Starts a selection holding the single row p.
+        /// Starts a selection that holds one row.
         /// </summary>
-        public PersistentSelection(int p)
+        public PersistentSelection(int row)
         {
-            mRows.Add(p);
+            mRows.Add(row);
         }
 
         public PersistentSelection Duplicate()

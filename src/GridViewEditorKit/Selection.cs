@@ -44,10 +44,10 @@ namespace TELTATRO.GridViewEditorKit
             Compute();
         }
 
-        public Selection(GridViewPaneView view, XmlNode o)
+        public Selection(GridViewPaneView view, XmlNode node)
         {
             mView = view;
-            mRows.Add(o);
+            mRows.Add(node);
             Compute();
         }
 
@@ -138,13 +138,13 @@ namespace TELTATRO.GridViewEditorKit
                 int i = mView.Editor.GetRowIndex(node);
 
 
-                string mpath;
+                string attribute;
                 object rowValue = value;
 
                 // The condition tag is special and includes both the subtag name and its value
                 if (path[0] == "conditionTag")
                 {
-                    mpath = path[0];
+                    attribute = path[0];
                     PropertyPath ppath = path.Subpath(1, path.Count - 1);
                     ppath.Add(value.ToString());
                     // Each row gets its own path, built from the value given.
@@ -153,10 +153,10 @@ namespace TELTATRO.GridViewEditorKit
                 }
                 else
                 {
-                    mpath = path[1];
+                    attribute = path[1];
                 }
                 
-                DialogPropertyPath p = new DialogPropertyPath("row", i, "attribute", mpath);
+                DialogPropertyPath p = new DialogPropertyPath("row", i, "attribute", attribute);
                 mView.Editor.SetProperty(p, rowValue);
             }
         }
@@ -171,20 +171,20 @@ namespace TELTATRO.GridViewEditorKit
             {
                 int i = mView.Editor.GetRowIndex(node);
 
-                string mpath = path.Count <= 1 ? path[0] : path[1];
+                string attribute = path.Count <= 1 ? path[0] : path[1];
                 if (path[0] == "conditionTag")
                 {
-                    mpath = path.ToString();
+                    attribute = path.ToString();
                 }
 
-                DialogPropertyPath p = new DialogPropertyPath("row", i, "attribute", mpath);
-                object tmp = mView.Editor.TryGetProperty(p, defaultValue);
+                DialogPropertyPath p = new DialogPropertyPath("row", i, "attribute", attribute);
+                object rowValue = mView.Editor.TryGetProperty(p, defaultValue);
                 // Values are compared by value, so rows with equal values share them.
-                if (count > 0 && !Equals(value, tmp))
+                if (count > 0 && !Equals(value, rowValue))
                 {
                     return MultiplePropertyValue.Shared;
                 }
-                value = tmp;
+                value = rowValue;
                 ++count;
             }
             
